@@ -24,7 +24,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 		{
 			// Freezing makes the brush immutable. WPF then allows it to be shared across threads,
 			// including the render thread, without cross-thread access errors.
-			SolidColorBrush sb = new SolidColorBrush(Color.FromArgb(a, r, g, b));
+			SolidColorBrush sb = new SolidColorBrush(System.Windows.Media.Color.FromArgb(a, r, g, b));
 			if (sb.CanFreeze)
 				sb.Freeze();
 			return sb;
