@@ -492,10 +492,10 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 
         private void DrawExpectationForBand(OrBand b, int left, int right, int idTag, bool isCurrent)
         {
-            // The suffix keeps tags unique per band, with historical bands keyed by start bar.
-            // Redrawing under the same tag replaces the earlier object instead of stacking a new
-            // one.
-            string suffix = (isCurrent ? "CUR_" : "H_") + idTag;
+            // The suffix keeps tags unique per band, keyed by start bar whether it is current or
+            // historical. Redrawing under the same tag replaces the earlier object instead of
+            // stacking a new one, and removal reaches what the band drew while it was current.
+            string suffix = "OR_" + idTag;
             // Only current-session draws take part in auto-scale, so old levels never stretch the
             // price axis.
             bool drawCurrent = isCurrent && AutoScaleToCurrentExpectations;
