@@ -14,10 +14,6 @@ namespace NinjaTrader.NinjaScript.Indicators
 {
 	public class Indicator : NinjaScriptBase
 	{
-		private readonly List<Plot> plots = new List<Plot>();
-		private readonly List<Series<double>> values = new List<Series<double>>();
-		private readonly List<Series<Brush>> plotBrushes = new List<Series<Brush>>();
-
 		public string Name { get; set; }
 		public string Description { get; set; }
 		public Calculate Calculate { get; set; }
@@ -33,9 +29,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		public virtual string DisplayName => Name;
 
-		public Plot[] Plots => plots.ToArray();
-		public Series<double>[] Values => values.ToArray();
-		public Series<Brush>[] PlotBrushes => plotBrushes.ToArray();
+		public Plot[] Plots { get; private set; } = new Plot[0];
+		public Series<double>[] Values { get; private set; } = new Series<double>[0];
+		public Series<Brush>[] PlotBrushes { get; private set; } = new Series<Brush>[0];
 
 		public ChartControl ChartControl { get; set; }
 		public ChartBars ChartBars { get; set; }
@@ -46,9 +42,9 @@ namespace NinjaTrader.NinjaScript.Indicators
 
 		protected void AddPlot(Brush brush, string name)
 		{
-			plots.Add(new Plot { Name = name, Brush = brush, Width = 1f });
-			values.Add(new Series<double>(this, MaximumBarsLookBack.Infinite));
-			plotBrushes.Add(new Series<Brush>(this, MaximumBarsLookBack.Infinite));
+			Plots = Plots.Concat(new[] { new Plot { Name = name, Brush = brush, Width = 1f } }).ToArray();
+			Values = Values.Concat(new[] { new Series<double>(this, MaximumBarsLookBack.Infinite) }).ToArray();
+			PlotBrushes = PlotBrushes.Concat(new[] { new Series<Brush>(this, MaximumBarsLookBack.Infinite) }).ToArray();
 		}
 
 		/// <summary>Adds a series for that instrument, named by its full name; the host fills its bars.</summary>

@@ -46,12 +46,12 @@ namespace NinjaTrader.NinjaScript
 		{
 			get
 			{
-				int index = owner.CurrentBars[0] - barsAgo;
+				int index = owner.BarsArray[0].CurrentBar - barsAgo;
 				return index >= 0 && index < values.Count ? values[index] : default(T);
 			}
 			set
 			{
-				int index = owner.CurrentBars[0] - barsAgo;
+				int index = owner.BarsArray[0].CurrentBar - barsAgo;
 				while (values.Count <= index)
 					values.Add(default(T));
 				values[index] = value;
