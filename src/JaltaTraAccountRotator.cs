@@ -73,17 +73,20 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 			}
 
 			// Baselines are taken at subscribe time so the first close compares against values
-			// from before it, not against zero.
-			foreach (Account account in rotationAccounts)
+			// from before it, not against zero; under stateLock, as a fill may already arrive.
+			lock (stateLock)
 			{
-				account.PositionUpdate += OnPositionUpdate;
-				lastRealizedPnLByAccount[account.Name] = GetRealizedPnlSafe(account);
-				lastPositionByAccount[account.Name] = GetMarketPositionSafe(account);
-				Position p = GetPositionForInstrument(account);
-				if (p != null && p.MarketPosition != MarketPosition.Flat)
-					lastInstrumentUnrealizedUsd[account.Name] = GetInstrumentUnrealizedUsd(p);
-				else
-					lastInstrumentUnrealizedUsd[account.Name] = 0.0;
+				foreach (Account account in rotationAccounts)
+				{
+					account.PositionUpdate += OnPositionUpdate;
+					lastRealizedPnLByAccount[account.Name] = GetRealizedPnlSafe(account);
+					lastPositionByAccount[account.Name] = GetMarketPositionSafe(account);
+					Position p = GetPositionForInstrument(account);
+					if (p != null && p.MarketPosition != MarketPosition.Flat)
+						lastInstrumentUnrealizedUsd[account.Name] = GetInstrumentUnrealizedUsd(p);
+					else
+						lastInstrumentUnrealizedUsd[account.Name] = 0.0;
+				}
 			}
 
 			if (masterAccount != null)
@@ -565,13 +568,9 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 
 			try
 			{
-				double price = 0.0;
-				// Close[0] is used only once a bar exists and has a positive price; otherwise the
-				// position's own pricing is asked for with double.MinValue.
-				if (CurrentBar >= 0)
-					price = Close[0];
-				if (price > 0.0)
-					return pos.GetUnrealizedProfitLoss(PerformanceUnit.Currency, price);
+				// The position's own pricing is asked for with double.MinValue; Close[0] is the last
+				// completed bar's close, which a fill can lie above or below, so a new position would
+				// start with an open P/L it never had.
 				return pos.GetUnrealizedProfitLoss(PerformanceUnit.Currency, double.MinValue);
 			}
 			catch
@@ -660,9 +659,9 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 					lastRealizedPnLByAccount[name] = nowRealized;
 
 					MarketPosition position = GetMarketPositionSafe(account);
-					// A position reopened before the idle callback means the close is already
-					// past; no rotation is done.
-					if (position != MarketPosition.Flat)
+					// A position other than the one the close left (flat, or the new leg of a flip)
+					// means it was reopened before the idle callback; no rotation is done.
+					if (position != (lastPositionByAccount.ContainsKey(name) ? lastPositionByAccount[name] : MarketPosition.Flat))
 					{
 						DbgRot("Deferred check: " + name + " not flat anymore (" + position.ToString() + "); no rotation. realized=" + nowRealized.ToString("F2") + ".");
 						return;
