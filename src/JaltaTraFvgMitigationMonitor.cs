@@ -182,10 +182,13 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 					z.Invalidated = true;
 			}
 
-			// Drops the oldest entries first, including still-active zones; their drawn rectangles
-			// are not removed here and stay on the chart.
+			// Drops the oldest entries first, including still-active zones, and removes their
+			// drawn rectangles with them.
 			while (zones.Count > MaxZonesTracked)
+			{
+				RemoveDrawObject("JaltaTra_FVG_RECT_" + zones[0].FormedOnBar);
 				zones.RemoveAt(0);
+			}
 
 			// Three candles: index 0 = current completed bar, index 2 = first bar of the pattern.
 			bool bull = Low[0] > High[2];
@@ -245,13 +248,17 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 			sb.AppendLine("Mit % = gap depth traded through; TouchBars = bars overlapping zone");
 
 			int drawn = 0;
-			// Walks from newest to oldest and skips invalidated zones, so the HUD and the
-			// rectangles show at most MaxZonesDrawn active gaps.
-			for (int i = zones.Count - 1; i >= 0 && drawn < MaxZonesDrawn; i--)
+			// Walks from newest to oldest and removes the rectangles of invalidated zones and of
+			// those past the limit, so the HUD and the rectangles show at most MaxZonesDrawn
+			// active gaps.
+			for (int i = zones.Count - 1; i >= 0; i--)
 			{
 				FvgZone z = zones[i];
-				if (z.Invalidated)
+				if (z.Invalidated || drawn >= MaxZonesDrawn)
+				{
+					RemoveDrawObject("JaltaTra_FVG_RECT_" + z.FormedOnBar);
 					continue;
+				}
 
 				drawn++;
 
