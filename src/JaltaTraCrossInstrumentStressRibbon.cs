@@ -24,6 +24,8 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
         /// computed bar.
         /// </summary>
         private double lastZForAlert = double.NaN;
+        /// <summary>First primary bar with a ratio stored; -1 until then.</summary>
+        private int firstRatioBar = -1;
 
         protected override void OnStateChange()
         {
@@ -33,6 +35,8 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 Name = "JaltaTraCrossInstrumentStressRibbon";
                 Calculate = Calculate.OnBarClose;
                 IsOverlay = false;
+                // The Z marker is drawn at the Z value, so it belongs in this panel, not on price.
+                DrawOnPricePanel = false;
                 BarsRequiredToPlot = Math.Max(5, 5);
                 secondaryInstrument = string.Empty;
                 ZScoreLookback = 20;
@@ -72,6 +76,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 // Reset on every load so a reloaded indicator does not compare against a z from
                 // the previous run.
                 lastZForAlert = double.NaN;
+                firstRatioBar = -1;
                 if (Plots != null && Plots.Length > 0)
                 {
                     Plots[0].Width = 2f;
@@ -271,10 +276,12 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
             // The ratio is stored before the n < 2 check so early bars are already part of later
             // windows.
             ratioSeries[0] = ratio;
+            if (firstRatioBar < 0)
+                firstRatioBar = CurrentBar;
 
-            // The window shrinks near the start of the chart. For example, on bar index 3 with
-            // lookback 20, n is 4.
-            int n = Math.Min(ZScoreLookback, CurrentBar + 1);
+            // The window shrinks near the first stored ratio, so bars that waited for the
+            // secondary are not counted. For example, 3 bars after it with lookback 20, n is 4.
+            int n = Math.Min(ZScoreLookback, CurrentBar - firstRatioBar + 1);
             if (n < 2)
             {
                 Values[0][0] = 0.0;
