@@ -317,9 +317,9 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 				if (open.Length > 0)
 					acct.Flatten(open);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
-				// Ignore: wrong environment, replay, or API nuance
+				Print("JaltaTra eval budget: flatten failed on " + acct.Name + ": " + ex.Message);
 			}
 		}
 
