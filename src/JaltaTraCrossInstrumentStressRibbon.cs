@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 IsOverlay = false;
                 // The Z marker is drawn at the Z value, so it belongs in this panel, not on price.
                 DrawOnPricePanel = false;
-                BarsRequiredToPlot = Math.Max(5, 5);
+                BarsRequiredToPlot = 5;
                 secondaryInstrument = string.Empty;
                 ZScoreLookback = 20;
                 AlertZ = 2.0;
@@ -238,7 +238,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
             if (BarsInProgress != 0)
                 return;
 
-            JaltaTraTrial.RunBarUpdateSafely(() => BarUpdateCore());
+            JaltaTraTrial.RunBarUpdateSafely(BarUpdateCore);
         }
 
         private void BarUpdateCore()
