@@ -268,13 +268,13 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 				// The left anchor sits two bars before formation, on the first candle of the
 				// pattern; the right anchor is the current bar. The swap only runs if the left
 				// value were negative.
-				int extendRightBars = CurrentBar - z.FormedOnBar + 2;
-				int extendLeftBars = 0;
-				if (extendRightBars < extendLeftBars)
+				int leftBarsAgo = CurrentBar - z.FormedOnBar + 2;
+				int rightBarsAgo = 0;
+				if (leftBarsAgo < rightBarsAgo)
 				{
-					int swapBars = extendRightBars;
-					extendRightBars = extendLeftBars;
-					extendLeftBars = swapBars;
+					int swapBars = leftBarsAgo;
+					leftBarsAgo = rightBarsAgo;
+					rightBarsAgo = swapBars;
 				}
 				string tag = "JaltaTra_FVG_RECT_" + z.FormedOnBar;
 				Brush edge = z.IsBull ? JaltaTraVisualTheme.FvgBullEdge(VisualProfile) : JaltaTraVisualTheme.FvgBearEdge(VisualProfile);
@@ -283,7 +283,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 				// Vivid adds 8 points of opacity, capped at 100.
 				if (JaltaTraVisualTheme.IsVivid(VisualProfile))
 					fillOp = Math.Min(100, fillOp + 8);
-				Draw.Rectangle(this, tag, false, extendRightBars, z.Top, extendLeftBars, z.Bottom, edge, fill, fillOp);
+				Draw.Rectangle(this, tag, false, leftBarsAgo, z.Top, rightBarsAgo, z.Bottom, edge, fill, fillOp);
 			}
 
 			if (ShowHud)
