@@ -224,7 +224,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 					lastPositionByAccount[account.Name] = GetMarketPositionSafe(account);
 					Position p = GetPositionForInstrument(account);
 					// Uses the effective position here, which treats a zero quantity as Flat; the
-					// loop at line 72 tests the reported MarketPosition instead.
+					// loop in ResolveAccountsAndSubscribe tests the reported MarketPosition instead.
 					if (p != null && GetEffectiveMarketPosition(p) != MarketPosition.Flat)
 						lastInstrumentUnrealizedUsd[account.Name] = GetInstrumentUnrealizedUsd(p);
 					else
