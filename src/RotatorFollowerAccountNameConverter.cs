@@ -1,6 +1,5 @@
 namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 {
-    using System.Collections;
     using System.Collections.Generic;
     using System.ComponentModel;
     using NinjaTrader.NinjaScript;
@@ -50,7 +49,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                     continue;
                 filtered.Add(label);
             }
-            return new StandardValuesCollection((ICollection)filtered);
+            return new StandardValuesCollection(filtered);
         }
     }
 }
