@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 FontSize = 10;
                 HudPosition = 3;
                 ShowHud = true;
-                VisualProfile = 1;
+                VisualProfile = JaltaTraVisualTheme.ProfileVivid;
                 AddPlot(Brushes.DeepSkyBlue, "RatioZ");
             }
             else if (State == State.Configure)

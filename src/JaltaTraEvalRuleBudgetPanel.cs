@@ -73,7 +73,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 				HudPosition				= 3;
 				AlertOnBudgetStress		= false;
 				BudgetStressAlertPercent	= 80;
-				VisualProfile			= 1;
+				VisualProfile			= JaltaTraVisualTheme.ProfileVivid;
 			}
 		}
 

@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
 				InvalidateBullIfCloseBelow = true;
 				InvalidateBearIfCloseAbove = true;
 				RectangleOpacity		= 22;
-				VisualProfile			= 1;
+				VisualProfile			= JaltaTraVisualTheme.ProfileVivid;
 				return;
 			}
 			// Zones are cleared on data load so a reload or parameter change does not keep zones

@@ -97,7 +97,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 ShowPlotLegendInHud = true;
                 LabelExpectationsOnChart = true;
                 AutoScaleToCurrentExpectations = true;
-                VisualProfile = 1;
+                VisualProfile = JaltaTraVisualTheme.ProfileVivid;
             }
             else if (State == State.DataLoaded)
             {

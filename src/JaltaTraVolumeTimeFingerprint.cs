@@ -52,7 +52,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                 ShowHud = true;
                 PlotTodayBarVolume = true;
                 ShowPlotLegend = true;
-                VisualProfile = 1;
+                VisualProfile = JaltaTraVisualTheme.ProfileVivid;
                 VolumePctVsPriorAlertThreshold = 0;
 
                 AddPlot(Brushes.CornflowerBlue, "Avg vol (past sessions)");
