@@ -439,7 +439,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                     MeanStdevBreakExt(history, -1, out double muDn, out double sigDn, out int cDn);
                     // The current band is rebuilt on every bar from all of history, because the
                     // live segment has not been pushed yet and so is not part of its own priors.
-                    OrBand vb = new OrBand
+                    OrBand currentBand = new OrBand
                     {
                         StartBar = orWindowStartBarIndex,
                         EndBar = orEndBarIdx,
@@ -455,7 +455,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
                         BrUpCountPrior = cUp,
                         BrDnCountPrior = cDn
                     };
-                    DrawExpectationForBand(vb, left, right, orWindowStartBarIndex, true);
+                    DrawExpectationForBand(currentBand, left, right, orWindowStartBarIndex, true);
                 }
             }
         }
@@ -890,7 +890,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
             public int FirstBreak;
         }
 
-        /// <summary>Historical OR anchored to bar index range (camera-relative left/right at draw time).</summary>
+        /// <summary>Historical OR anchored to bar index range (left/right bars ago worked out at draw time).</summary>
         private sealed class OrBand
         {
             public int StartBar;
