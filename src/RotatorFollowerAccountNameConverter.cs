@@ -5,7 +5,7 @@ namespace NinjaTrader.NinjaScript.Indicators.JaltaTra
     using NinjaTrader.NinjaScript;
 
     /// <summary>
-    /// Follower/Shadow account dropdowns must not include the master account.
+    /// The rotation slots' follower account dropdowns must not include the master account.
     /// </summary>
     public sealed class RotatorFollowerAccountNameConverter : AccountNameConverter
     {
